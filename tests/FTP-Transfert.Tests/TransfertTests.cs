@@ -12,7 +12,7 @@ namespace FTP_Transfert.Tests
         private const string User = "ftptest";
         private const string Password = "ftptest-pw";
         private const string RemoteDir = "/home/ftptest/in/"; // "/in/" for FTP, which starts in the home folder
-        private const string Ftp = "2121", Sftp = "2222";
+        private const string Ftp = "2121", Ftps = "2990", Sftp = "2222";
         private const string Send = "1", Fetch = "2";
 
         private readonly string name = Guid.NewGuid().ToString("N") + ".dat";
@@ -90,10 +90,21 @@ namespace FTP_Transfert.Tests
         public void FetchesOverFtpInActiveMode() => FetchAndCheck("ftp://127.0.0.1", Ftp, "0", "0");
 
         [Fact]
+        public void SendsAndFetchesOverFtpsFromTlsOnlyServer()
+        {
+            SendAndCheck("ftp://localhost", Ftps, "1", "1");
+            File.Delete(localFile);
+            FetchAndCheck("ftp://localhost", Ftps, "1", "1");
+        }
+
+        [Fact]
         public void SendsOverSftpToBareHost() => SendAndCheck("127.0.0.1", Sftp, "1", "0");
 
         [Fact]
         public void FetchesOverSftpFromBareHost() => FetchAndCheck("localhost", Sftp, "1", "0");
+
+        [Fact]
+        public void SendsOverSftpToSftpUri() => SendAndCheck("sftp://localhost", Sftp, "1", "0");
 
         [Fact]
         public void FailedTransferStillEndsOnTheBox()

@@ -82,7 +82,7 @@ namespace FTP_Transfert
             try
             {
                 errormessage = "";
-                using (var sFTP_Client = new Renci.SshNet.SftpClient(sgFtpHostName, ngFtpNumrPort, sgFtpUserName, sgFtpPassword))
+                using (var sFTP_Client = new Renci.SshNet.SftpClient(new UriBuilder(sgFtpHostName).Host, ngFtpNumrPort, sgFtpUserName, sgFtpPassword))
                 {
                     sFTP_Client.Connect();
                     if (sFTP_Client.IsConnected)
@@ -174,7 +174,7 @@ namespace FTP_Transfert
             try
             {
                 errormessage = "";
-                using (var sFTP_Client = new Renci.SshNet.SftpClient(sgFtpHostName, ngFtpNumrPort, sgFtpUserName, sgFtpPassword))
+                using (var sFTP_Client = new Renci.SshNet.SftpClient(new UriBuilder(sgFtpHostName).Host, ngFtpNumrPort, sgFtpUserName, sgFtpPassword))
                 {
                     sFTP_Client.Connect();
                     if (sFTP_Client.IsConnected)
@@ -211,6 +211,7 @@ namespace FTP_Transfert
                 string protocol = sgFtpHostName + ":" + ngFtpNumrPort;
                 ftpRequest = (FtpWebRequest)WebRequest.Create(protocol + sgFtpHostPath + remoteFile);
                 ftpRequest.Credentials = new NetworkCredential(sgFtpUserName, sgFtpPassword);
+                ftpRequest.EnableSsl = bgFtpEnablSSL;
                 ftpRequest.Method = WebRequestMethods.Ftp.GetFileSize;
                 ftpResponse = (FtpWebResponse)ftpRequest.GetResponse();
                 long flSize = ftpResponse.ContentLength;
