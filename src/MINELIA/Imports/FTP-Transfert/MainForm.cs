@@ -117,9 +117,9 @@ namespace FTP_Transfert
                 errormessage = "";
                 pbTransfertFTP.Value = 0;
                 pbTransfertFTP.Maximum = 1000;
-                string protocol= sgFtpHostName + ":" + ngFtpNumrPort; 
+                string ftpServer = sgFtpHostName + ":" + ngFtpNumrPort; 
 
-                ftpRequest = (FtpWebRequest)WebRequest.Create(protocol + sgFtpHostPath + remoteFile);
+                ftpRequest = (FtpWebRequest)WebRequest.Create(ftpServer + sgFtpHostPath + remoteFile);
                 ftpRequest.Credentials = new NetworkCredential(sgFtpUserName, sgFtpPassword);
                 ftpRequest.UseBinary = true;
                 ftpRequest.KeepAlive = true;
@@ -208,15 +208,15 @@ namespace FTP_Transfert
                 errormessage = "";
                 pbTransfertFTP.Value = 0;
                 pbTransfertFTP.Maximum = 1000;
-                string protocol = sgFtpHostName + ":" + ngFtpNumrPort;
-                ftpRequest = (FtpWebRequest)WebRequest.Create(protocol + sgFtpHostPath + remoteFile);
+                string ftpServer = sgFtpHostName + ":" + ngFtpNumrPort;
+                ftpRequest = (FtpWebRequest)WebRequest.Create(ftpServer + sgFtpHostPath + remoteFile);
                 ftpRequest.Credentials = new NetworkCredential(sgFtpUserName, sgFtpPassword);
                 ftpRequest.EnableSsl = bgFtpEnablSSL;
                 ftpRequest.Method = WebRequestMethods.Ftp.GetFileSize;
                 ftpResponse = (FtpWebResponse)ftpRequest.GetResponse();
                 long flSize = ftpResponse.ContentLength;
 
-                ftpRequest = (FtpWebRequest)WebRequest.Create(protocol + sgFtpHostPath + remoteFile);
+                ftpRequest = (FtpWebRequest)WebRequest.Create(ftpServer + sgFtpHostPath + remoteFile);
                 ftpRequest.Credentials = new NetworkCredential(sgFtpUserName, sgFtpPassword);
                 ftpRequest.UseBinary = true;
                 ftpRequest.KeepAlive = true;
